@@ -10,8 +10,24 @@ namespace bcic {
     using System.ServiceModel;
 
 
+[ServiceBehavior( InstanceContextMode = InstanceContextMode.Single )]
 internal partial class Server : IBogartCompoesyInterconnect, IDisposable
 {
+    Server( )
+    {
+        _host = new ServiceHost( this, new Uri( Defines.BogartHostAddress ) );
+        _host.AddServiceEndpoint( typeof( IBogartCompoesyInterconnect ), new NetNamedPipeBinding( NetNamedPipeSecurityMode.None ), Defines.BogartEndpoint );
+        _host.Open( );
+    }
+
+    void gh( )
+    {
+        if ( _host != null ) {
+            _host.Close( );
+            _host = null;
+        }
+    }
+
     unsafe void WoisLoop( )
     {
         Module1.woisLoop((void*)_wois_server );
@@ -99,6 +115,26 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
     {
 		// An import is allowed only while no render is running.
 		return Module1.mcmIsRendering( ) == 0 ? true: false;
+    }
+
+    unsafe
+    public virtual bool ImportStart( string pipe_name, bool video, int avr_length )
+    {
+        if ( !ImportPossible( ) || _meter != null ) {
+            return false;
+        }
+        _res_id = Module1.resLoadStrings( );
+        _meter = (tagCRMETER*)Module1.@new( (uint)sizeof( tagCRMETER ) );
+        Module1.creqOpenMeter( _meter, _res_id );
+        _meter_level_add = 0;
+        _wois_cb = ImportProgressCallback;
+        _wois_server = Module1.woisCreate( pipe_name, video, avr_length, Marshal.GetFunctionPointerForDelegate( _wois_cb ) );
+        if ( _wois_server == null ) {
+            ImportEnd( );
+            return false;
+        }
+        new System.Threading.Thread( WoisLoop ) { IsBackground = true }.Start( );
+        return true;
     }
 
     unsafe
