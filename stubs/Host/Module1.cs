@@ -104,13 +104,14 @@ public static unsafe class Module1
 		Console.WriteLine("meter closed");
 	}
 
+	// Mono hands back the plug-in's own delegate for its function pointer, so the call is dynamic.
 	delegate int WoisProgress(IntPtr context, IntPtr oi, int current_frame, int max_frame);
 
 	sealed class Wois
 	{
 		public string Pipe;
 		public int Length;
-		public WoisProgress Progress;
+		public Delegate Progress;
 		public readonly CancellationTokenSource Stop = new CancellationTokenSource();
 		public readonly ManualResetEventSlim Idle = new ManualResetEventSlim(true);
 	}
@@ -119,7 +120,7 @@ public static unsafe class Module1
 	{
 		if (string.IsNullOrEmpty(pipe_name))
 			return null;
-		var w = new Wois { Pipe = pipe_name, Length = avr_length, Progress = Marshal.GetDelegateForFunctionPointer<WoisProgress>(progress) };
+		var w = new Wois { Pipe = pipe_name, Length = avr_length, Progress = Marshal.GetDelegateForFunctionPointer(progress, typeof(WoisProgress)) };
 		lock (s_wois)
 		{
 			s_wois[++s_last_wois] = w;
@@ -153,7 +154,7 @@ public static unsafe class Module1
 					if (filled < record.Length)
 						continue;
 					filled = 0;
-					if (w.Stop.IsCancellationRequested || w.Progress(IntPtr.Zero, (IntPtr)server, ++frames, 0) == 0)
+					if (w.Stop.IsCancellationRequested || (int)w.Progress.DynamicInvoke(IntPtr.Zero, (IntPtr)server, ++frames, 0) == 0)
 						break;
 				}
 			}

@@ -84,7 +84,8 @@ namespace System.ServiceModel
 
 		public void Open()
 		{
-			_thread = new Thread(Listen) { IsBackground = true };
+			var pipe = Listener();
+			_thread = new Thread(() => Listen(pipe)) { IsBackground = true };
 			_thread.Start();
 		}
 
@@ -97,15 +98,21 @@ namespace System.ServiceModel
 			_thread.Join();
 		}
 
-		void Listen()
+		NamedPipeServerStream Listener() => new NamedPipeServerStream(_pipe, PipeDirection.InOut, 2);
+
+		// The next instance listens before the answered one closes, so that a client never
+		// reaches a pipe that is closing.
+		void Listen(NamedPipeServerStream pipe)
 		{
-			while (!_closed)
-				using (var pipe = new NamedPipeServerStream(_pipe, PipeDirection.InOut, 1))
-				{
-					pipe.WaitForConnection();
-					if (!_closed)
+			while (pipe != null)
+			{
+				pipe.WaitForConnection();
+				var next = _closed ? null : Listener();
+				using (pipe)
+					if (next != null)
 						try { Answer(pipe); } catch (IOException) { }
-				}
+				pipe = next;
+			}
 		}
 
 		void Answer(Stream pipe)
