@@ -76,6 +76,8 @@ public class ServerTests : IDisposable
 		_client.ImportEnd();
 		Assert.False(Module1.MeterOpen);
 		_client.ImportEnd();
+		_client.ImportSetText1("no import open");
+		Assert.Equal("importing", Module1.MeterText);
 	}
 
 	[Fact]

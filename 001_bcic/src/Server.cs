@@ -171,7 +171,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
     public virtual void ImportSetText1( string text )
     {
         var m_ptr = _meter;
-        if ( m_ptr->mtr_on != 0 ) {
+        if ( m_ptr != null && m_ptr->mtr_on != 0 ) {
             var p = Marshal.StringToHGlobalUni( text );
             var q = (ushort*)p.ToPointer( );
             Module1.creqUpdateMeter( m_ptr, 1, q );
