@@ -105,9 +105,15 @@ namespace updater
 					l_sr = new System.IO.StreamReader(l_response.GetResponseStream());
 					if (l_sr != null)
 					{
-						ret = l_sr.ReadToEnd();
-						l_sr.Close();
-						l_response.Close();
+						try
+						{
+							ret = l_sr.ReadToEnd();
+						}
+						finally
+						{
+							l_sr.Close();
+							l_response.Close();
+						}
 					}
 				}
 			}
@@ -128,7 +134,15 @@ namespace updater
 				if (l_response != null)
 				{
 					StreamReader l_sr = new StreamReader(l_response.GetResponseStream());
-					ret = l_sr.ReadToEnd();
+					try
+					{
+						ret = l_sr.ReadToEnd();
+					}
+					finally
+					{
+						l_sr.Close();
+						l_response.Close();
+					}
 
 					//fix incomplete url
 					if (!ret.StartsWith("http", true, CultureInfo.InvariantCulture))
@@ -138,9 +152,6 @@ namespace updater
 						ret = "";
 					else
 						ret = ret.Replace("\\", "/");
-
-					l_sr.Close();
-					l_response.Close();
 				}
 			}
 
