@@ -17,18 +17,12 @@ namespace updater
 		}
 		public bool doDownload()
 		{
-			try
-			{
-				_link = Helpers.getDownloadLink(_use_de);
-			}
-			finally
-			{
-				//without a link the window closes, also when reading it failed, else Dispose would wait on it
-				if (String.IsNullOrEmpty(_link))
-					ProgressDispatcher(new VoidVoidDelegate(ProgressClose));
-			}
+			_link = Helpers.getDownloadLink(_use_de);
 			if (String.IsNullOrEmpty(_link))
+			{
+				ProgressDispatcher(new VoidVoidDelegate(ProgressClose));
 				return false;
+			}
 			_dest_fn = _link.Substring(_link.LastIndexOf('/') + 1);
 			Helpers.CleanDestination(_dest_path);
 

@@ -387,6 +387,8 @@ namespace updater
 		{
 			if (_thread != null)
 			{
+				//a window left open (doDownload failed before the download) closes, else Join would wait on it
+				ProgressDispatcher(new VoidVoidDelegate(ProgressClose));
 				_thread.Join();
 				_thread = null;
 			}
