@@ -2,11 +2,9 @@ using System;
 using System.Runtime.InteropServices;
 
 namespace bcic {
-    using System;
     using System.IO.Compression;
     using BogartCompoesyInterconnect;
 
-    using System;
     using System.ServiceModel;
 
 
@@ -20,7 +18,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
         _host.Open( );
     }
 
-    void gh( )
+    void CloseHost( )
     {
         if ( _host != null ) {
             _host.Close( );
@@ -30,7 +28,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
 
     unsafe void WoisLoop( )
     {
-        Module1.woisLoop((void*)_wois_server );
+        Module1.woisLoop( _wois_server );
     }
 
     delegate int WoisProgressCallback( nint context, nint oi, int current_frame, int max_frame );
@@ -73,7 +71,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
     void HostClose()
     {
         if ( _singleton != null ) {
-            ( (IDisposable)_singleton ).Dispose( );
+            _singleton.Dispose( );
             _singleton = null;
         }
     }
@@ -114,7 +112,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
     public virtual bool ImportPossible( )
     {
 		// An import is allowed only while no render is running.
-		return Module1.mcmIsRendering( ) == 0 ? true: false;
+		return Module1.mcmIsRendering( ) == 0;
     }
 
     unsafe
@@ -143,7 +141,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
         var m_ptr = _meter;
         if ( m_ptr != null ) {
             if ( _wois_server != null ) {
-                Module1.woisDispose( (void*)_wois_server );
+                Module1.woisDispose( _wois_server );
                 _wois_server = null;
             }
 
@@ -157,7 +155,7 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
             }
             // The wois server and callback are released before the meter is deleted because
             // ImportProgressCallback reads _meter.
-            Module1.delete( (void*)_meter );
+            Module1.delete( _meter );
             _meter = null;
 
             Module1.resFreeStrings( _res_id );
@@ -197,10 +195,10 @@ internal partial class Server : IBogartCompoesyInterconnect, IDisposable
     ServiceHost _host;
     static Server _singleton = null;
 
-    protected virtual void Dispose( bool A_0 )
+    protected virtual void Dispose( bool disposing )
     {
-        if ( A_0 ) {
-            gh( );
+        if ( disposing ) {
+            CloseHost( );
             return;
         }
     }

@@ -6,8 +6,6 @@ namespace bcic {
     using System.Collections.Generic;
     using System.IO.Compression;
 
-    using System;
-    using System.Collections.Generic;
     using System.ServiceModel;
 
 
@@ -23,8 +21,8 @@ internal class Transfer : IDisposable
     unsafe int CalcDarDen( ProjectInfo avi, int* dar_den )
     {
         int result;
-        double width = (double)avi.Width;
-        double height = (double)avi.Height;
+        double width = avi.Width;
+        double height = avi.Height;
         // The aspect is first taken over 3, e.g. 1920x1080 with PixelAspect 1000 gives 1920/360 =
         // 5.33, which rounds to 5.
         double dar_num_calc = width / ( avi.PixelAspect / 1000.0 * ( height / 3 ) );
@@ -72,7 +70,7 @@ internal class Transfer : IDisposable
     List<IntPtr> _records;
     int _avmode;
 
-    protected virtual void Dispose( bool A_0 )
+    protected virtual void Dispose( bool disposing )
     {
     }
 
