@@ -82,7 +82,7 @@ namespace updater
 			if (!String.IsNullOrEmpty(suffix))
 				suffix = suffix.ToLower();
 		}
-		public static unsafe string getAvailableVersion(bool use_de)
+		public static string getAvailableVersion(bool use_de)
 		{
 			string l_url = "http://www.bravenix.info/version-";
 			if (use_de) l_url += "de"; else l_url += "en";
@@ -120,7 +120,7 @@ namespace updater
 
 			return ret;
 		}
-		public static unsafe string getDownloadLink(bool use_de)
+		public static string getDownloadLink(bool use_de)
 		{
 			string ret = null;
 			string l_url = "http://www.bravenix.info/version-";
@@ -175,7 +175,7 @@ namespace updater
 		public string getMsiPath() { return _msi_path; }
 		bool _use_de;
 		//**************************************
-		private static unsafe void HandleDownloadProgress(object sender, DownloadProgressChangedEventArgs args)
+		private static void HandleDownloadProgress(object sender, DownloadProgressChangedEventArgs args)
 		{
 			var l_obj = (Downloader)sender;
 
@@ -192,7 +192,7 @@ namespace updater
 				}
 			}
 		}
-		private static unsafe void HandleDownloadComplete(object sender, AsyncCompletedEventArgs args)
+		private static void HandleDownloadComplete(object sender, AsyncCompletedEventArgs args)
 		{
 			var l_obj = (Downloader)sender;
 
@@ -360,17 +360,13 @@ namespace updater
 				_progress_canceled = false;
 
 				_link = "";
-				string path_str = new string(path);
-				_dest_path = path_str;
-				string path2 = path_str.Replace("/", "\\");
-				_dest_path = path2;
-				if (!path2.EndsWith("\\")) _dest_path += "\\";
+				_dest_path = new string(path).Replace("/", "\\");
+				if (!_dest_path.EndsWith("\\")) _dest_path += "\\";
 				_dest_fn = "";
 
 				//create thread
-				var t = new Thread(Run);
-				_thread = t;
-				t.SetApartmentState(ApartmentState.STA);
+				_thread = new Thread(Run);
+				_thread.SetApartmentState(ApartmentState.STA);
 				//start it
 				_startup = new Semaphore(0, 1);
 				_thread.Start();
@@ -383,7 +379,7 @@ namespace updater
 				if (!ok) base.Dispose(true);
 			}
 		}
-		private void hu()
+		private void JoinProgressThread()
 		{
 			if (_thread != null)
 			{
@@ -400,7 +396,7 @@ namespace updater
 			{
 				try
 				{
-					hu();
+					JoinProgressThread();
 				}
 				finally
 				{
